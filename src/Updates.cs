@@ -18,7 +18,7 @@ namespace BoatAppNative {
             // Any failed check rejects the whole release: the link must be HTTPS to that host on
             // the default port, with no user info, query or fragment, under the setup path and
             // ending in .exe; hash is exactly 64 hex digits; size is 1 to 50000000 bytes.
-            if (!Version.TryParse(version, out parsed) || !Uri.TryCreate(url, UriKind.Absolute, out uri) || uri.Scheme != "https" || uri.Host != "boatapp.cybetia.ru" || !uri.IsDefaultPort || uri.UserInfo != "" || !uri.AbsolutePath.StartsWith("/static/downloads/BoatApp-Native-Setup-", StringComparison.Ordinal) || !uri.AbsolutePath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || uri.Query != "" || uri.Fragment != "" || hash.Length != 64 || !System.Text.RegularExpressions.Regex.IsMatch(hash, @"\A[0-9a-fA-F]{64}\z") || size < 1 || size > 50000000) throw new Exception("Сервер вернул некорректное описание обновления.");
+            if (!Version.TryParse(version, out parsed) || !Uri.TryCreate(url, UriKind.Absolute, out uri) || uri.Scheme != "https" || uri.Host != new Uri(Api.Server).Host || !uri.IsDefaultPort || uri.UserInfo != "" || !uri.AbsolutePath.StartsWith("/static/downloads/BoatApp-Native-Setup-", StringComparison.Ordinal) || !uri.AbsolutePath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || uri.Query != "" || uri.Fragment != "" || hash.Length != 64 || !System.Text.RegularExpressions.Regex.IsMatch(hash, @"\A[0-9a-fA-F]{64}\z") || size < 1 || size > 50000000) throw new Exception("Сервер вернул некорректное описание обновления.");
             return new AppRelease { Version = parsed, Url = uri, Hash = hash, Size = size };
         }
     }
@@ -31,7 +31,7 @@ namespace BoatAppNative {
         static HttpClient Client() { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; var h = new HttpClientHandler { AllowAutoRedirect = false }; return new HttpClient(h) { Timeout = TimeSpan.FromMinutes(2), MaxResponseContentBufferSize = 50000000 }; }
         public static async Task<AppRelease> Check() {
             using (var client = Client()) {
-                var response = await client.GetStringAsync("https://boatapp.cybetia.ru/static/downloads/windows-update.json").ConfigureAwait(false);
+                var response = await client.GetStringAsync(Api.Server + "/static/downloads/windows-update.json").ConfigureAwait(false);
                 var values = (System.Collections.Generic.Dictionary<string,object>)new JavaScriptSerializer().DeserializeObject(response);
                 var release = AppRelease.Parse(values);
                 // Null means no update; an equal or older version is ignored.
