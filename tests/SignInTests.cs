@@ -9,17 +9,15 @@ using Xunit;
 static class Stub { public const string AdminPassword="BoatApp-admin-2026"; }
 
 public class SignInTests {
- static Action<Form> Type(string login,string password){return f=>{var boxes=Ui.Controls(f).OfType<TextBox>().ToList();boxes[0].Text=login;boxes[1].Text=password;Ui.Click(f,"Войти");};}
-
  [Fact] public void LoginFormSignsInWithTheRightPairOnly(){
   using(var api=new Api(Api.Server)){
    DialogResult result=DialogResult.None;
-   new Ui().Then(Type("admin",Stub.AdminPassword)).Run(async()=>{using(var form=new LoginForm(api))result=form.ShowDialog();});
+   new Ui().Then(Ui.SignIn("admin",Stub.AdminPassword)).Run(async()=>{using(var form=new LoginForm(api))result=form.ShowDialog();});
    Assert.Equal(DialogResult.OK,result);Assert.False(string.IsNullOrEmpty(api.Token));
    Assert.Equal("admin",Data.S((System.Collections.Generic.Dictionary<string,object>)api.Call("/api/me").Result,"login"));
   }
   using(var api=new Api(Api.Server)){
-   LoginForm form=null;var ui=new Ui().Then(Type("admin","wrong password")).Then(box=>{Ui.Ok(box);form.Close();});
+   LoginForm form=null;var ui=new Ui().Then(Ui.SignIn("admin","wrong password")).Then(box=>{Ui.Ok(box);form.Close();});
    ui.Run(async()=>{using(form=new LoginForm(api))form.ShowDialog();});
    Assert.Null(api.Token);Assert.Contains("Неверный логин или пароль",ui.Messages.Single());
    var refused=Assert.Throws<ApiError>(()=>{try{api.Call("/api/login","POST",Data.Map("login","admin","password","wrong password")).Wait();}catch(AggregateException e){throw e.InnerException;}});

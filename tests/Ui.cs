@@ -13,7 +13,7 @@ using Xunit;
 // Drives the client's windows as a user would: a job runs on a UI thread with a message loop, and
 // each window that opens on top (a dialog, a message box) is handed to the next answer in turn.
 class Ui {
- readonly Queue<Action<Form>> answers=new Queue<Action<Form>>();readonly HashSet<Form> seen=new HashSet<Form>();
+ Queue<Action<Form>> answers=new Queue<Action<Form>>();readonly HashSet<Form> seen=new HashSet<Form>();
  public readonly List<string> Messages=new List<string>();
  public Ui Then(Action<Form> answer){answers.Enqueue(answer);return this;}
  public static Api SignedIn(string login="admin",string password=Stub.AdminPassword){var api=new Api(Api.Server);api.Token=Data.S((Dictionary<string,object>)api.Call("/api/login","POST",Data.Map("login",login,"password",password)).Result,"access_token");return api;}
@@ -39,6 +39,20 @@ class Ui {
   done.Wait();
   if(failure!=null)throw new Exception(failure.Message+" "+string.Join(" | ",Messages),failure);
  }
+ // The main window as Program opens it: it asks for sign-in on show, and the job starts once it is idle.
+ public void Main(Func<MainForm,Task> job,string login="admin",string password=Stub.AdminPassword){
+  answers=new Queue<Action<Form>>(new[]{SignIn(login,password)}.Concat(answers));
+  Run(async()=>{using(var api=new Api(Api.Server))using(var main=new MainForm(api,true)){main.Show();await Idle(main);await job(main);await Idle(main);main.Close();}});
+ }
+ public static Action<Form> SignIn(string login,string password){return f=>{var boxes=Controls(f).OfType<TextBox>().ToList();boxes[0].Text=login;boxes[1].Text=password;Click(f,"Войти");};}
+ // MainForm.Run drops a click while an action runs, so each step waits for the window to be idle.
+ public static async Task Idle(MainForm main){await Task.Delay(150);while(main.Busy||main.User==null||main.ActiveEditor!=null){if(main.IsDisposed)throw new Exception("The main window closed");await Task.Delay(100);}}
+ public static async Task Press(MainForm main,string text){await Idle(main);Click(main,text);await Idle(main);}
+ public static DataGridView Grid(Control root,int index=0){return Controls(root).OfType<DataGridView>().ElementAt(index);}
+ public static List<string> Column(DataGridView grid,string column){return grid.Rows.Cast<DataGridViewRow>().Select(r=>Convert.ToString(r.Cells[column].FormattedValue)).ToList();}
+ public static void Choose(DataGridView grid,string column,string value){var row=grid.Rows.Cast<DataGridViewRow>().First(r=>Convert.ToString(r.Cells[column].Value)==value);grid.CurrentCell=row.Cells[column];}
+ public static ComboBox Ships(MainForm main){return Controls(main).OfType<ComboBox>().First(c=>c.Items.Count>0&&c.Items[0] is Pick);}
+ public static async Task Ship(MainForm main,string name){await Idle(main);var box=Ships(main);box.SelectedItem=box.Items.Cast<Pick>().First(p=>p.Text.StartsWith(name));await Idle(main);}
  public static IEnumerable<Control> Controls(Control root){foreach(Control c in root.Controls){yield return c;foreach(var d in Controls(c))yield return d;}}
  public static Button Button(Control root,string text){return Controls(root).OfType<Button>().First(b=>b.Text==text||b.Text=="&"+text);}
  public static void Click(Control root,string text){var button=Button(root,text);if(!button.Enabled)throw new Exception("Disabled: "+text);button.PerformClick();}
