@@ -13,7 +13,8 @@ namespace BoatAppNative {
   public static void Style(Form form){form.Font=new Font("Segoe UI",9);form.BackColor=Color.White;form.StartPosition=FormStartPosition.CenterParent;}
   public static Button Button(string text,Action click){var button=new Button{Text=text,AutoSize=true,Height=32,Margin=new Padding(4),FlatStyle=FlatStyle.Flat};button.Click+=delegate{click();};return button;}
   // One selected row and no new-row line: the inspection save loop and MainForm.Selected rely on it.
-  public static DataGridView Grid(){return new DataGridView{Dock=DockStyle.Fill,ReadOnly=true,SelectionMode=DataGridViewSelectionMode.FullRowSelect,MultiSelect=false,AllowUserToAddRows=false,AllowUserToDeleteRows=false,RowHeadersVisible=false,BackgroundColor=Color.White};}
+  // Rows are tall enough for the status pill that MainForm paints 8 px inside each cell.
+  public static DataGridView Grid(){var grid=new DataGridView{Dock=DockStyle.Fill,ReadOnly=true,SelectionMode=DataGridViewSelectionMode.FullRowSelect,MultiSelect=false,AllowUserToAddRows=false,AllowUserToDeleteRows=false,RowHeadersVisible=false,BackgroundColor=Color.White};grid.RowTemplate.Height=34;return grid;}
   public static FlowLayoutPanel Bar(){return new FlowLayoutPanel{Dock=DockStyle.Top,AutoSize=true,Padding=new Padding(4)};}
   public static void Combo(ComboBox box){box.FlatStyle=FlatStyle.Flat;box.MaxDropDownItems=20;}
   public static void Error(IWin32Window owner,Exception error){MessageBox.Show(owner,error.Message,"BoatApp",MessageBoxButtons.OK,MessageBoxIcon.Warning);}

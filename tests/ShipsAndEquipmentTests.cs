@@ -16,6 +16,8 @@ static class Fleet {
  public static Dictionary<string,object> NewShip(string name){return Call(Admin,"/api/ships","POST",Data.Map("name",name+" "+Guid.NewGuid().ToString("N").Substring(0,6)));}
  public static int Ship(string name){return Data.I(NewShip(name),"id");}
  public static Dictionary<string,object> Item(int ship,string name,params object[] pairs){var body=Data.Map("ship_id",ship,"name",name,"category",MainForm.Categories[0],"unit","шт.","required_qty",0,"actual_qty",0,"test_interval_months",0);var more=Data.Map(pairs);foreach(var p in more)body[p.Key]=p.Value;return Call(Admin,"/api/equipment","POST",body);}
+ // A new employee with the role's rights, or with own ones when permissions are given; signed in.
+ public static Api Person(string role,params string[] permissions){var login="u"+Guid.NewGuid().ToString("N").Substring(0,10);Call(Admin,"/api/users","POST",Data.Map("login",login,"password","Long-password-1","full_name","","role",role,"permissions",permissions.Length==0?null:permissions));return Ui.SignedIn(login,"Long-password-1");}
  public static string Day(int days){return DateTime.Today.AddDays(days).ToString("yyyy-MM-dd");}
  public static ApiError Refused(Action call){return Assert.Throws<ApiError>(call);}
 }

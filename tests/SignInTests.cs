@@ -17,7 +17,7 @@ public class SignInTests {
    Assert.Equal("admin",Data.S((System.Collections.Generic.Dictionary<string,object>)api.Call("/api/me").Result,"login"));
   }
   using(var api=new Api(Api.Server)){
-   LoginForm form=null;var ui=new Ui().Then(Ui.SignIn("admin","wrong password")).Then(box=>{Ui.Ok(box);form.Close();});
+   LoginForm form=null;var ui=new Ui().Then(Ui.SignIn("admin","wrong password")).Then(box=>{Ui.Ok(box);Ui.After(form.Close);});
    ui.Run(async()=>{using(form=new LoginForm(api))form.ShowDialog();});
    Assert.Null(api.Token);Assert.Contains("Неверный логин или пароль",ui.Messages.Single());
    var refused=Assert.Throws<ApiError>(()=>{try{api.Call("/api/login","POST",Data.Map("login","admin","password","wrong password")).Wait();}catch(AggregateException e){throw e.InnerException;}});

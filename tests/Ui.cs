@@ -55,10 +55,14 @@ class Ui {
  public static async Task Ship(MainForm main,string name){await Idle(main);var box=Ships(main);box.SelectedItem=box.Items.Cast<Pick>().First(p=>p.Text.StartsWith(name));await Idle(main);}
  public static IEnumerable<Control> Controls(Control root){foreach(Control c in root.Controls){yield return c;foreach(var d in Controls(c))yield return d;}}
  public static Button Button(Control root,string text){return Controls(root).OfType<Button>().First(b=>b.Text==text||b.Text=="&"+text);}
- public static void Click(Control root,string text){var button=Button(root,text);if(!button.Enabled)throw new Exception("Disabled: "+text);button.PerformClick();}
+ // Posted, not run in place: a click that opens a modal window would otherwise block the answer,
+ // and Mono does not tick the timer again until the answer returns.
+ public static void Click(Control root,string text){var button=Button(root,text);if(!button.Enabled)throw new Exception("Disabled: "+text);button.BeginInvoke((Action)button.PerformClick);}
  // The control that follows a field's label in an EditForm; a check box is found by its own text.
  public static Control Field(Form form,string label){var all=Controls(form).ToList();var box=all.OfType<CheckBox>().FirstOrDefault(c=>c.Text==label);if(box!=null)return box;int at=all.FindIndex(c=>c is Label&&(c.Text==label||c.Text==label+" *"));if(at<0)throw new Exception("No field "+label);return all[at+1];}
  public static void Set(Form form,string label,object value){var c=Field(form,label);if(c is CheckBox b)b.Checked=(bool)value;else if(c is NumericUpDown n)n.Value=Convert.ToDecimal(value);else if(c is DateTimePicker d){if(value==null)d.Checked=false;else{d.Value=(DateTime)value;d.Checked=true;}}else c.Text=Convert.ToString(value);}
+ // Runs once the window above has closed: Mono keeps the windows under a modal box disabled until then.
+ public static void After(Action action){var timer=new System.Windows.Forms.Timer{Interval=300};timer.Tick+=delegate{timer.Dispose();action();};timer.Start();}
  public static Action<Form> Yes=f=>Click(f,"Yes"),Ok=f=>Click(f,"OK");
  public static Action<Form> Edit(params object[] pairs){return f=>{Assert.IsType<EditForm>(f);for(int i=0;i<pairs.Length;i+=2)Set(f,(string)pairs[i],pairs[i+1]);Click(f,"Сохранить");};}
 }

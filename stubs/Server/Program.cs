@@ -117,6 +117,92 @@ app.MapDelete("/api/equipment/{id:int}", (HttpContext c, int id, int version) =>
     return new { ok = true };
 });
 
+// Inspections
+app.MapGet("/api/inspections", (HttpContext c, int ship_id) => { db.Me(c); return db.Inspections.Where(i => i.ShipId == ship_id).OrderByDescending(i => i.Id); });
+app.MapPost("/api/inspections", async (HttpContext c) => {
+    var user = db.Need(c, "inspections.write");
+    var act = await Store.Read<Inspection>(c);
+    var ship = db.Writable(act.ShipId);
+    Store.Required(act.Number, "Номер акта"); Store.Required(act.Date, "Дата"); Store.Required(act.Inspector, "Инспектор");
+    act.Id = ++db.LastId; act.Version = 1; act.Status = "draft"; act.Summary = "";
+    // The act keeps the ship and its items as they are now, so later changes leave it as it was.
+    act.Snapshot = new Snapshot { Ship = new { ship.Name, ship.ShipType, ship.CallSign, ship.HomePort },
+        Items = db.Items.Where(i => i.ShipId == ship.Id).OrderBy(i => i.Category).ThenBy(i => i.Name)
+            .Select(i => new Finding { ItemId = i.Id, Name = i.Name, Location = i.Location, RequiredQty = i.RequiredQty, FoundQty = i.ActualQty, Unit = i.Unit }).ToList() };
+    db.Inspections.Add(act);
+    db.Write(user, "inspection.create", "Акт осмотра создан", new { act.Id, act.ShipId, act.Number });
+    return act;
+});
+app.MapPut("/api/inspections/{id:int}", async (HttpContext c, int id) => {
+    var user = db.Need(c, "inspections.write");
+    var act = db.Inspections.FirstOrDefault(i => i.Id == id) ?? throw new Refused(404, "Акт не найден");
+    var body = await Store.Read<InspectionIn>(c);
+    if (act.Status != "draft") throw new Refused(409, "Акт завершён: изменения недоступны");
+    Store.Current(act.Version, body.Version);
+    if (body.Complete && !db.Effective(user).Contains("inspections.complete")) throw new Refused(403, "Недостаточно прав для завершения осмотра");
+    foreach (var f in body.Findings ?? new()) {
+        var item = act.Snapshot.Items.FirstOrDefault(i => i.ItemId == f.ItemId) ?? throw new Refused(400, "Позиция не входит в акт");
+        if (f.FoundQty < 0) throw new Refused(400, "Фактическое количество должно быть целым числом от 0.");
+        if (!Finding.States.Contains(f.State)) throw new Refused(400, "Неизвестный результат осмотра: " + f.State);
+        (item.FoundQty, item.State, item.Comment) = (f.FoundQty, f.State, f.Comment ?? "");
+    }
+    act.Summary = body.Summary ?? ""; act.Version++;
+    if (body.Complete) act.Status = "completed";
+    db.Write(user, body.Complete ? "inspection.complete" : "inspection.update", body.Complete ? "Осмотр завершён" : "Акт осмотра изменён", new { act.Id, act.Number });
+    return act;
+});
+
+// Administration: employees and the audit log
+app.MapGet("/api/users", (HttpContext c) => { db.Admin(c); return db.Users.Select(db.Row); });
+app.MapPost("/api/users", async (HttpContext c) => {
+    var admin = db.Admin(c);
+    var body = await Store.Read<UserIn>(c);
+    Store.Required(body.Login, "Логин");
+    if (db.Users.Any(u => string.Equals(u.Login, body.Login, StringComparison.OrdinalIgnoreCase))) throw new Refused(409, "Логин уже занят");
+    Store.Password(body.Password);
+    var user = new User { Id = ++db.LastId, Login = body.Login!.Trim(), Hash = Store.Hash(body.Password!) };
+    db.Apply(user, body);
+    db.Users.Add(user);
+    db.Write(admin, "user.create", "Сотрудник добавлен", new { user.Id, user.Login, user.Role });
+    return db.Row(user);
+});
+app.MapPut("/api/users/{id:int}", async (HttpContext c, int id) => {
+    var admin = db.Admin(c);
+    var user = db.Users.FirstOrDefault(u => u.Id == id) ?? throw new Refused(404, "Сотрудник не найден");
+    var body = await Store.Read<UserIn>(c);
+    Store.Current(user.Version, body.Version);
+    db.Apply(user, body);
+    user.Active = body.Active; user.Version++;
+    // A blocked employee is signed out everywhere at once.
+    if (!user.Active) db.EndSessions(user);
+    db.Write(admin, "user.update", "Права сотрудника изменены", new { user.Id, user.Login, user.Role, user.Permissions, user.Active });
+    return db.Row(user);
+});
+app.MapPost("/api/users/{id:int}/password", async (HttpContext c, int id) => {
+    var admin = db.Admin(c);
+    var user = db.Users.FirstOrDefault(u => u.Id == id) ?? throw new Refused(404, "Сотрудник не найден");
+    var body = await Store.Read<UserIn>(c);
+    Store.Current(user.Version, body.Version);
+    Store.Password(body.Password);
+    user.Hash = Store.Hash(body.Password!); user.Version++;
+    db.Write(admin, "user.password", "Пароль изменён", new { user.Id, user.Login });
+    return db.Row(user);
+});
+app.MapPost("/api/users/{id:int}/revoke-sessions", (HttpContext c, int id) => {
+    var admin = db.Admin(c);
+    var user = db.Users.FirstOrDefault(u => u.Id == id) ?? throw new Refused(404, "Сотрудник не найден");
+    int ended = db.EndSessions(user);
+    db.Write(admin, "user.revoke", "Сессии завершены", new { user.Id, user.Login, ended });
+    return db.Row(user);
+});
+app.MapGet("/api/audit", (HttpContext c, int? offset, string? actor, string? action) => {
+    db.Admin(c);
+    return Enumerable.Reverse(db.Audit)
+        .Where(a => string.IsNullOrEmpty(actor) || a.Actor.Contains(actor, StringComparison.OrdinalIgnoreCase))
+        .Where(a => string.IsNullOrEmpty(action) || a.Action.Contains(action, StringComparison.OrdinalIgnoreCase) || a.ActionLabel.Contains(action, StringComparison.OrdinalIgnoreCase))
+        .Skip(Math.Max(0, offset ?? 0)).Take(100);
+});
+
 app.Run();
 
 class Refused(int status, string message) : Exception(message) { public int Status = status; }
@@ -164,6 +250,16 @@ class ItemView(Item item) {
     public int? DaysRemaining => Source.DaysRemaining; public int Version => Source.Version;
 }
 
+class Inspection { public int Id, ShipId, Version; public string Number = "", Date = "", Inspector = "", Status = "draft", Summary = ""; public Snapshot Snapshot = new(); }
+class Snapshot { public object Ship = new(); public List<Finding> Items = new(); }
+class Finding {
+    public static readonly string[] States = { "unchecked", "ok", "note", "fail" };
+    public int ItemId, RequiredQty, FoundQty; public string Name = "", Unit = "", State = "unchecked", Comment = ""; public string? Location;
+}
+class InspectionIn { public int Version; public string? Summary; public bool Complete; public List<Finding>? Findings; }
+
+class UserIn { public string? Login, Password, FullName, Role; public List<string>? Permissions; public bool Active; public int Version; }
+
 class AuditEntry { public int Id; public string At = "", Actor = "", Action = "", ActionLabel = ""; public object? Details; }
 
 class Store {
@@ -172,7 +268,7 @@ class Store {
         ["viewer"] = new[] { "reports.read" },
         ["inspector"] = new[] { "equipment.write", "inspections.write", "inspections.complete", "reports.read" },
         ["admin"] = Permissions };
-    public List<User> Users = new(); public Dictionary<string, int> Tokens = new(); public List<Ship> Ships = new(); public List<Item> Items = new();
+    public List<User> Users = new(); public Dictionary<string, int> Tokens = new(); public List<Ship> Ships = new(); public List<Item> Items = new(); public List<Inspection> Inspections = new();
     public List<AuditEntry> Audit = new(); public int LastId, Revision = 1;
 
     public Store() {
@@ -200,6 +296,14 @@ class Store {
         if (!Effective(user).Contains(permission)) throw new Refused(403, "Недостаточно прав");
         return user;
     }
+    public object Row(User u) => new { u.Id, u.Login, u.FullName, u.Role, u.Permissions, EffectivePermissions = Effective(u), u.Active, Sessions = Tokens.Count(t => t.Value == u.Id), u.Version };
+    public static void Password(string? password) { if ((password ?? "").Length < 12) throw new Refused(400, "Пароль должен быть не короче 12 символов"); }
+    public void Apply(User user, UserIn body) {
+        if (body.Role == null || !Roles.ContainsKey(body.Role)) throw new Refused(400, "Неизвестная роль");
+        if (body.Permissions != null && body.Permissions.Except(Permissions).Any()) throw new Refused(400, "Неизвестное право");
+        (user.FullName, user.Role, user.Permissions) = (body.FullName ?? "", body.Role, body.Permissions);
+    }
+    public int EndSessions(User user) { var mine = Tokens.Where(t => t.Value == user.Id).Select(t => t.Key).ToList(); mine.ForEach(t => Tokens.Remove(t)); return mine.Count; }
     public User Admin(HttpContext c) { var user = Me(c); if (user.Role != "admin") throw new Refused(403, "Нужны права администратора"); return user; }
     public object View(User u) => new { u.Id, u.Login, u.FullName, u.Role, Permissions = Effective(u) };
     // Every write raises the revision and leaves an audit entry.
