@@ -14,7 +14,7 @@ using Xunit;
 // each window that opens on top (a dialog, a message box) is handed to the next answer in turn.
 class Ui {
  Queue<Action<Form>> answers=new Queue<Action<Form>>();readonly HashSet<Form> seen=new HashSet<Form>();
- public readonly List<string> Messages=new List<string>();
+ public readonly List<string> Messages=new List<string>();Exception failure;
  public Ui Then(Action<Form> answer){answers.Enqueue(answer);return this;}
  public static Api SignedIn(string login="admin",string password=Stub.AdminPassword){var api=new Api(Api.Server);api.Token=Data.S((Dictionary<string,object>)api.Call("/api/login","POST",Data.Map("login",login,"password",password)).Result,"access_token");return api;}
  // One UI thread serves every test: Mono's WinForms posts async continuations to the thread that
@@ -22,7 +22,7 @@ class Ui {
  static readonly Form host=Host();
  static Form Host(){Form form=null;var ready=new ManualResetEventSlim();var thread=new Thread(()=>{form=new Form{ShowInTaskbar=false,Opacity=0};form.Shown+=delegate{ready.Set();};Application.Run(form);}){IsBackground=true};thread.SetApartmentState(ApartmentState.STA);thread.Start();ready.Wait();return form;}
  public void Run(Func<Task> job,int seconds=60){
-  Exception failure=null;var done=new ManualResetEventSlim();
+  failure=null;var done=new ManualResetEventSlim();
   host.BeginInvoke((Action)(async()=>{
    var timer=new System.Windows.Forms.Timer{Interval=100};var watch=System.Diagnostics.Stopwatch.StartNew();
    timer.Tick+=delegate{
@@ -60,9 +60,14 @@ class Ui {
  public static void Click(Control root,string text){var button=Button(root,text);if(!button.Enabled)throw new Exception("Disabled: "+text);button.BeginInvoke((Action)button.PerformClick);}
  // The control that follows a field's label in an EditForm; a check box is found by its own text.
  public static Control Field(Form form,string label){var all=Controls(form).ToList();var box=all.OfType<CheckBox>().FirstOrDefault(c=>c.Text==label);if(box!=null)return box;int at=all.FindIndex(c=>c is Label&&(c.Text==label||c.Text==label+" *"));if(at<0)throw new Exception("No field "+label);return all[at+1];}
- public static void Set(Form form,string label,object value){var c=Field(form,label);if(c is CheckBox b)b.Checked=(bool)value;else if(c is NumericUpDown n)n.Value=Convert.ToDecimal(value);else if(c is DateTimePicker d){if(value==null)d.Checked=false;else{d.Value=(DateTime)value;d.Checked=true;}}else c.Text=Convert.ToString(value);}
+ public static void Set(Form form,string label,object value){var c=Field(form,label);if(c is CheckBox b)b.Checked=(bool)value;else if(c is NumericUpDown n)n.Value=Convert.ToDecimal(value);else if(c is DateTimePicker d){if(value==null)d.Checked=false;else{d.Value=(DateTime)value;d.Checked=true;}}else if(c is ComboBox box&&box.DropDownStyle==ComboBoxStyle.DropDownList)box.SelectedItem=value;else c.Text=Convert.ToString(value);}
  // Runs once the window above has closed: Mono keeps the windows under a modal box disabled until then.
  public static void After(Action action){var timer=new System.Windows.Forms.Timer{Interval=300};timer.Tick+=delegate{timer.Dispose();action();};timer.Start();}
+ // An answer that runs steps inside a window (the administration window) and closes it after them.
+ public Action<Form> Flow(Func<Form,Task> steps){return f=>After(async()=>{try{await steps(f);}catch(Exception e){failure=failure??e;}finally{f.Close();}});}
+ public static async Task Until(Func<bool> done){for(int i=0;i<100&&!done();i++)await Task.Delay(100);Assert.True(done(),"Not reached in time");}
+ // A file dialog: the path goes into its file name box.
+ public static Action<Form> File(string path,string button){return f=>{Controls(f).OfType<ComboBox>().First(c=>c.DropDownStyle==ComboBoxStyle.DropDown).Text=path;Click(f,button);};}
  public static Action<Form> Yes=f=>Click(f,"Yes"),Ok=f=>Click(f,"OK");
  public static Action<Form> Edit(params object[] pairs){return f=>{Assert.IsType<EditForm>(f);for(int i=0;i<pairs.Length;i+=2)Set(f,(string)pairs[i],pairs[i+1]);Click(f,"Сохранить");};}
 }

@@ -203,6 +203,8 @@ app.MapGet("/api/audit", (HttpContext c, int? offset, string? actor, string? act
         .Skip(Math.Max(0, offset ?? 0)).Take(100);
 });
 
+Exchange.Map(app, db);
+
 app.Run();
 
 class Refused(int status, string message) : Exception(message) { public int Status = status; }
@@ -270,6 +272,8 @@ class Store {
         ["admin"] = Permissions };
     public List<User> Users = new(); public Dictionary<string, int> Tokens = new(); public List<Ship> Ships = new(); public List<Item> Items = new(); public List<Inspection> Inspections = new();
     public List<AuditEntry> Audit = new(); public int LastId, Revision = 1;
+    public List<Key> Keys = new(); public Dictionary<string, Batch> Batches = new();
+    public Dictionary<(string Source, string Entity, string ExternalId), int> Imported = new();
 
     public Store() {
         // The one account a new server has; the README gives its pair.
