@@ -13,6 +13,7 @@ lpoptions -d PDF >/dev/null
 cert=stubs/Server/bin/Release/net10.0/localhost.pem
 if ! curl -sk -o /dev/null https://localhost/static/boat-icon.svg; then
   dotnet build stubs/Server -c Release -v q -nologo
+  dotnet build stubs/Setup -c Release -v q -nologo
   rm -f "$cert"
   # exec with every stream redirected, so that no shell holds the caller's output open.
   (cd stubs/Server/bin/Release/net10.0 && exec nohup dotnet Server.dll > stub.log 2>&1 < /dev/null) &

@@ -205,6 +205,16 @@ app.MapGet("/api/audit", (HttpContext c, int? offset, string? actor, string? act
 
 Exchange.Map(app, db);
 
+// Updates: the release is the installer's stand-in (stubs/Setup); size and hash come from its bytes.
+var release = Environment.GetEnvironmentVariable("BOATAPP_STUB_VERSION") ?? "1.1.0";
+var setup = Environment.GetEnvironmentVariable("BOATAPP_STUB_SETUP") ?? Path.Combine(AppContext.BaseDirectory, "../../../../Setup/bin/Release/net48/Setup.exe");
+app.MapGet("/static/downloads/windows-update.json", (HttpContext c) => {
+    var bytes = File.ReadAllBytes(setup);
+    return new { Version = release, Url = $"https://{c.Request.Host}/static/downloads/BoatApp-Native-Setup-{release}.exe", Sha256 = Convert.ToHexString(SHA256.HashData(bytes)), Size = bytes.Length };
+});
+app.MapGet("/static/downloads/BoatApp-Native-Setup-{version}.exe", (string version) =>
+    version == release ? Results.File(File.ReadAllBytes(setup), "application/octet-stream") : Results.NotFound());
+
 app.Run();
 
 class Refused(int status, string message) : Exception(message) { public int Status = status; }
