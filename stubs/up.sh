@@ -4,7 +4,7 @@
 set -eu
 cd "$(dirname "$0")/.."
 need=""
-for p in mono-complete xvfb curl cups printer-driver-cups-pdf; do dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"; done
+for p in mono-complete xvfb curl openssl cups printer-driver-cups-pdf; do dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"; done
 if [ -n "$need" ]; then apt-get update -q && DEBIAN_FRONTEND=noninteractive apt-get install -y -q $need; fi
 # A PDF printer stands in for the act printer: each print lands as a PDF in ~/PDF.
 pgrep -x cupsd >/dev/null || cupsd
