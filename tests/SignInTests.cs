@@ -14,14 +14,13 @@ public class SignInTests {
    DialogResult result=DialogResult.None;
    new Ui().Then(Ui.SignIn("admin",Stub.AdminPassword)).Run(async()=>{using(var form=new LoginForm(api))result=form.ShowDialog();});
    Assert.Equal(DialogResult.OK,result);Assert.False(string.IsNullOrEmpty(api.Token));
-   Assert.Equal("admin",Data.S((System.Collections.Generic.Dictionary<string,object>)api.Call("/api/me").Result,"login"));
+   Assert.Equal("admin",Data.S(Fleet.Call(api,"/api/me"),"login"));
   }
   using(var api=new Api(Api.Server)){
    LoginForm form=null;var ui=new Ui().Then(Ui.SignIn("admin","wrong password")).Then(box=>{Ui.Ok(box);Ui.After(form.Close);});
    ui.Run(async()=>{using(form=new LoginForm(api))form.ShowDialog();});
    Assert.Null(api.Token);Assert.Contains("Неверный логин или пароль",ui.Messages.Single());
-   var refused=Assert.Throws<ApiError>(()=>{try{api.Call("/api/login","POST",Data.Map("login","admin","password","wrong password")).Wait();}catch(AggregateException e){throw e.InnerException;}});
-   Assert.Equal(401,refused.Status);
+   Assert.Equal(401,Fleet.Refused(()=>Fleet.Call(api,"/api/login","POST",Data.Map("login","admin","password","wrong password"))).Status);
   }
  }
 

@@ -78,7 +78,7 @@ app.MapGet("/api/equipment-page", (HttpContext c, int ship_id, int? offset, int?
     var own = db.Items.Where(i => i.ShipId == ship_id).ToList();
     var found = own.Where(i => string.IsNullOrEmpty(category) || i.Category == category)
         .Where(i => string.IsNullOrEmpty(search) || new[] { i.Name, i.Location, i.Notes }.Any(t => (t ?? "").Contains(search, StringComparison.OrdinalIgnoreCase)))
-        .Select(i => i.View()).ToList();
+        .ToList();
     found.Sort(Item.Order(sort ?? "category"));
     if (descending == true) found.Reverse();
     int size = limit is > 0 ? limit.Value : 100, total = found.Count;
@@ -93,7 +93,7 @@ app.MapPost("/api/equipment", async (HttpContext c) => {
     item.Id = ++db.LastId; item.Version = 1;
     db.Items.Add(item);
     db.Write(user, "equipment.create", "Имущество добавлено", new { item.Id, item.ShipId, item.Name });
-    return item.View();
+    return item;
 });
 app.MapPut("/api/equipment/{id:int}", async (HttpContext c, int id) => {
     var user = db.Need(c, "equipment.write");
@@ -105,7 +105,7 @@ app.MapPut("/api/equipment/{id:int}", async (HttpContext c, int id) => {
     body.Id = id; body.Version = item.Version + 1;
     db.Items[db.Items.IndexOf(item)] = body;
     db.Write(user, "equipment.update", "Имущество изменено", new { body.Id, body.ShipId, body.Name });
-    return body.View();
+    return body;
 });
 app.MapDelete("/api/equipment/{id:int}", (HttpContext c, int id, int version) => {
     var user = db.Need(c, "equipment.write");
@@ -232,34 +232,23 @@ class Item {
     public int Id, ShipId; public string Name = "", Category = "", Unit = ""; public string? Location, Notes;
     public int RequiredQty, ActualQty, TestIntervalMonths, Version; public DateOnly? ExpiryDate, LastTestDate;
     public DateOnly? NextTestDate => LastTestDate != null && TestIntervalMonths > 0 ? LastTestDate.Value.AddMonths(TestIntervalMonths) : null;
-    public DateOnly? DueDate => ExpiryDate == null ? NextTestDate : NextTestDate == null || ExpiryDate < NextTestDate ? ExpiryDate : NextTestDate;
+    [JsonIgnore] public DateOnly? DueDate => ExpiryDate == null ? NextTestDate : NextTestDate == null || ExpiryDate < NextTestDate ? ExpiryDate : NextTestDate;
     public int? DaysRemaining => DueDate == null ? null : DueDate.Value.DayNumber - DateOnly.FromDateTime(DateTime.Today).DayNumber;
     public string State => DaysRemaining < 0 ? "overdue" : ActualQty < RequiredQty ? "shortage" : DaysRemaining <= 30 ? "soon" : DueDate != null ? "ok" : "unknown";
-    public ItemView View() => new(this);
     static readonly string[] States = { "overdue", "shortage", "soon", "ok", "unknown" };
     // Ascending order of a sort key; ties go by name, then id. A missing date sorts after every date.
-    public static Comparison<ItemView> Order(string sort) {
+    public static Comparison<Item> Order(string sort) {
         Func<Item, IComparable?> key = sort switch {
             "state" => i => Array.IndexOf(States, i.State), "due_date" => i => i.DueDate, "name" => i => i.Name,
             "location" => i => i.Location ?? "", "required_qty" => i => i.RequiredQty, "actual_qty" => i => i.ActualQty, "unit" => i => i.Unit,
             "expiry_date" => i => i.ExpiryDate, "last_test_date" => i => i.LastTestDate, "next_test_date" => i => i.NextTestDate,
             "notes" => i => i.Notes ?? "", "category" => i => i.Category, _ => throw new Refused(400, "Неизвестная сортировка: " + sort) };
         return (a, b) => {
-            IComparable? x = key(a.Source), y = key(b.Source);
+            IComparable? x = key(a), y = key(b);
             int r = x == null ? (y == null ? 0 : 1) : y == null ? -1 : x is string s ? string.Compare(s, (string)y, StringComparison.CurrentCultureIgnoreCase) : x.CompareTo(y);
-            return r != 0 ? r : string.Compare(a.Source.Name, b.Source.Name, StringComparison.CurrentCultureIgnoreCase) is var n && n != 0 ? n : a.Source.Id.CompareTo(b.Source.Id);
+            return r != 0 ? r : string.Compare(a.Name, b.Name, StringComparison.CurrentCultureIgnoreCase) is var n && n != 0 ? n : a.Id.CompareTo(b.Id);
         };
     }
-}
-
-// What the client reads of an item: the stored fields and those computed from them today.
-class ItemView(Item item) {
-    [JsonIgnore] public Item Source = item;
-    public int Id => Source.Id; public int ShipId => Source.ShipId; public string Name => Source.Name; public string Category => Source.Category;
-    public string? Location => Source.Location; public string Unit => Source.Unit; public int RequiredQty => Source.RequiredQty; public int ActualQty => Source.ActualQty;
-    public DateOnly? ExpiryDate => Source.ExpiryDate; public DateOnly? LastTestDate => Source.LastTestDate; public int TestIntervalMonths => Source.TestIntervalMonths;
-    public DateOnly? NextTestDate => Source.NextTestDate; public string? Notes => Source.Notes; public string State => Source.State;
-    public int? DaysRemaining => Source.DaysRemaining; public int Version => Source.Version;
 }
 
 class Inspection { public int Id, ShipId, Version; public string Number = "", Date = "", Inspector = "", Status = "draft", Summary = ""; public Snapshot Snapshot = new(); }
