@@ -54,7 +54,7 @@ namespace BoatAppNative {
     try{grid.EndEdit();var rows=new List<Dictionary<string,object>>();
      // Every row is validated before anything is sent, so one bad quantity aborts the whole save
      // with a message and no partial request.
-     foreach(DataGridViewRow r in grid.Rows){int qty;if(!int.TryParse(Convert.ToString(r.Cells["qty"].Value),out qty)||qty<0)throw new Exception("Фактическое количество должно быть целым числом от 0.");
+     foreach(DataGridViewRow r in grid.Rows){int qty;if(!int.TryParse(Convert.ToString(r.Cells["qty"].EditedFormattedValue),out qty)||qty<0)throw new Exception("Фактическое количество должно быть целым числом от 0.");
       // Display labels are mapped back to the wire codes; anything unrecognised, including an
       // empty cell, is sent as "unchecked". The legacy code "defect" is shown as "Замечание" but
       // saved as "note".

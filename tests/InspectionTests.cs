@@ -11,7 +11,8 @@ public class InspectionTests {
  static Dictionary<string,object> ShipWithItems(){var ship=Fleet.NewShip("Осмотр");Fleet.Item(Data.I(ship,"id"),"Жилет","required_qty",4,"actual_qty",3);Fleet.Item(Data.I(ship,"id"),"Плот","required_qty",1,"actual_qty",1);return ship;}
  static List<Dictionary<string,object>> Acts(Dictionary<string,object> ship){return Fleet.List("/api/inspections?ship_id="+ship["id"]);}
  static Dictionary<string,object> Act(Dictionary<string,object> ship){return Fleet.Call(Fleet.Admin,"/api/inspections","POST",Data.Map("ship_id",ship["id"],"number","A-"+ship["id"],"date",Fleet.Day(0),"inspector","Петров"));}
- static Action<Form> Fill(string qty,string state,string comment){return f=>{var grid=Ui.Grid(f);grid.Rows[0].Cells["qty"].Value=qty;grid.Rows[0].Cells["state"].Value=state;grid.Rows[0].Cells["comment"].Value=comment;Ui.Controls(f).OfType<TextBox>().Last().Text="Итог";};}
+ // The quantity is typed into the cell as a user does, and the cell is left in edit mode.
+ static Action<Form> Fill(string qty,string state,string comment){return f=>{var grid=Ui.Grid(f);grid.Rows[0].Cells["state"].Value=state;grid.Rows[0].Cells["comment"].Value=comment;Ui.Controls(f).OfType<TextBox>().Last().Text="Итог";grid.CurrentCell=grid.Rows[0].Cells["qty"];grid.BeginEdit(true);grid.EditingControl.Text=qty;};}
 
  [Fact] public void NewActIsADraftListedOnTheActsTab(){
   var ship=ShipWithItems();
@@ -27,7 +28,8 @@ public class InspectionTests {
  [Fact] public void DraftIsFilledInCheckedAndCompleted(){
   var ship=ShipWithItems();Act(ship);bool lockedAfter=false;Form form=null;
   var ui=new Ui()
-   .Then(f=>{form=f;Fill("-1","Не годен","Порван")(f);Ui.Click(f,"Сохранить");})
+   .Then(f=>{form=f;Fill("abc","Не годен","Порван")(f);Ui.Click(f,"Сохранить");})
+   .Then(box=>{Ui.Ok(box);Ui.After(()=>{Fill("-1","Не годен","Порван")(form);Ui.Click(form,"Сохранить");});})
    .Then(box=>{Ui.Ok(box);Ui.After(()=>{Fill("2","Не годен","Порван")(form);((CheckBox)Ui.Field(form,"Завершить осмотр (после сохранения нельзя редактировать)")).Checked=true;Ui.Click(form,"Сохранить");});})
    .Then(Ui.Yes)
    .Then(f=>{lockedAfter=Ui.Grid(f).ReadOnly&&!Ui.Controls(f).OfType<Button>().Any(b=>b.Text=="Сохранить");Ui.Click(f,"Закрыть");});
@@ -37,7 +39,7 @@ public class InspectionTests {
    Assert.Equal("Завершён",Ui.Column(Ui.Grid(main,1),"Состояние")[0]);
    await Ui.Press(main,"Открыть акт");
   });
-  Assert.Equal("Фактическое количество должно быть целым числом от 0.",ui.Messages[0]);Assert.True(lockedAfter);
+  Assert.Equal(Enumerable.Repeat("Фактическое количество должно быть целым числом от 0.",2),ui.Messages.Take(2));Assert.True(lockedAfter);
   var act=Acts(ship).Single();var first=Data.Rows(((Dictionary<string,object>)act["snapshot"])["items"])[0];
   Assert.Equal(new object[]{"completed","Итог",2,"fail","Порван",2},new object[]{Data.S(act,"status"),Data.S(act,"summary"),Data.I(first,"found_qty"),Data.S(first,"state"),Data.S(first,"comment"),Data.I(act,"version")});
  }
