@@ -117,7 +117,7 @@ actsLoaded=false;await LoadItems();if(tabs.SelectedIndex==1)await LoadActs();Rig
 void QueueFilter(){if(binding)return;filterTimer.Stop();filterTimer.Start();}
 async Task LoadItems(){var watch=Stopwatch.StartNew();int mine=Data.I(Ship,"id");string wantedGroup=Convert.ToString(group.SelectedItem);
 // Id 0 means no ship is selected: the page is emptied locally without a server call.
-if(mine==0){items.Clear();total=0;RenderItems();return;}
+if(mine==0){items.Clear();total=0;RenderItems();previous.Enabled=next.Enabled=false;pageLabel.Text="Ничего не найдено";return;}
 status.Text="Загрузка…";shipBox.Enabled=false;
 try{var payload=(Dictionary<string,object>)await Api.Call("/api/equipment-page?ship_id="+mine+"&offset="+offset+"&limit=100&sort="+sortKey+"&descending="+descending.ToString().ToLowerInvariant()+"&search="+Uri.EscapeDataString(search.Text)+"&category="+Uri.EscapeDataString(wantedGroup=="Все группы"?"":wantedGroup));
 // The offset is taken back from the server, which may clamp it. Paging buttons and the label then
