@@ -35,7 +35,7 @@ namespace BoatAppNative
         public static List<Dictionary<string, object>> Rows(object x)
         {
             // Every element must be a dictionary or the cast throws; null yields an empty list.
-            return x == null ? new List<Dictionary<string, object>>() : ((System.Collections.IEnumerable)x).Cast<object>().Select(v => (Dictionary<string, object>)v).ToList();
+            return x == null ? new List<Dictionary<string, object>>() : ((System.Collections.IEnumerable)x).Cast<Dictionary<string, object>>().ToList();
         }
 
         public static Dictionary<string, object> Map(params object[] pairs)

@@ -11,7 +11,7 @@ Button previous,next;int offset;int total;string sortKey="category";bool descend
 /// <summary>
 /// Permissions are compared as strings. A user without a permissions entry has none.
 /// </summary>
-public bool Can(string permission){return User!=null&&Data.V(User,"permissions")!=null&&Enumerable.Contains(Enumerable.Select(((IEnumerable)User["permissions"]).Cast<object>(),new Func<object,string>(Convert.ToString)),permission); }
+public bool Can(string permission){return User!=null&&Data.V(User,"permissions")!=null&&((IEnumerable)User["permissions"]).Cast<object>().Select(Convert.ToString).Contains(permission); }
 /// <summary>
 /// Write rights also require a selected ship that is not archived, so archived ships are read-only
 /// even for permitted users.
@@ -21,7 +21,7 @@ readonly Timer timer=new Timer{Interval=3000};readonly List<Control> equipmentBu
 /// <summary>
 /// 1 800 000 ms is a check every 30 minutes.
 /// </summary>
-readonly Button updateApp,admin;readonly System.Windows.Forms.Timer updateTimer=new System.Windows.Forms.Timer{Interval=1800000};
+readonly Button updateApp,admin;readonly Timer updateTimer=new Timer{Interval=1800000};
 AppRelease availableUpdate;bool checkingUpdate;
 readonly Button addShip,editShip,addItem,editItem,deleteItem,catalog,inspection;List<Dictionary<string,object>> ships=new List<Dictionary<string,object>>();List<Dictionary<string,object>> items=new List<Dictionary<string,object>>(),inspections=new List<Dictionary<string,object>>();
 bool binding;bool polling;string revision="";int selection;
@@ -107,7 +107,7 @@ public async Task Reload(){shipBox.Enabled=false;try{int wanted=Data.I(Ship,"id"
 ships=all;binding=true;shipBox.Items.Clear();
 foreach(Dictionary<string,object> s in ships)shipBox.Items.Add(new Pick{Id=Data.I(s,"id"),Value=s,Text=Data.S(s,"name")+(Data.B(s,"archived")?" · Архив":"")});
 // No matching Pick leaves nothing selected, so Ship becomes null and LoadItems clears the grid.
-shipBox.SelectedItem=((IEnumerable)shipBox.Items).Cast<Pick>().FirstOrDefault(p=>p.Id==id);binding=false;
+shipBox.SelectedItem=shipBox.Items.Cast<Pick>().FirstOrDefault(p=>p.Id==id);binding=false;
 actsLoaded=false;await LoadItems();if(tabs.SelectedIndex==1)await LoadActs();Rights();}finally{shipBox.Enabled=true;}}
 
 /// <summary>
@@ -127,7 +127,7 @@ items=Data.Rows(payload["items"]);total=Data.I(payload,"total");offset=Data.I(pa
 // and trigger another load. The fixed Categories come first and server categories are merged with
 // Distinct. The previous choice is restored, and if it no longer exists the selection falls back
 // to index 0, "Все группы".
-group.BeginUpdate();try{group.Items.Clear();group.Items.Add("Все группы");group.Items.AddRange(Categories.Concat(((IEnumerable)payload["categories"]).Cast<object>().Select(new Func<object,string>(Convert.ToString))).Distinct().ToArray());group.SelectedItem=wantedGroup;if(group.SelectedIndex<0)group.SelectedIndex=0;}finally{group.EndUpdate();binding=false;}
+group.BeginUpdate();try{group.Items.Clear();group.Items.Add("Все группы");group.Items.AddRange(Categories.Concat(((IEnumerable)payload["categories"]).Cast<object>().Select(Convert.ToString)).Distinct().ToArray());group.SelectedItem=wantedGroup;if(group.SelectedIndex<0)group.SelectedIndex=0;}finally{group.EndUpdate();binding=false;}
 // Example: offset 100, 37 items and total 137 give "101–137 из 137". Next is enabled only while
 // offset plus the page count is below total.
 RenderItems();previous.Enabled=offset>0;next.Enabled=offset+items.Count<total;pageLabel.Text=total==0?"Ничего не найдено":(offset+1)+"–"+(offset+items.Count)+" из "+total+" позиций";status.Text="Данные обновлены · "+watch.ElapsedMilliseconds+" мс · "+Data.S(User,"login");}
