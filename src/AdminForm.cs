@@ -65,7 +65,7 @@ class AdminForm : Form {
  /// queued, and the poll waits until the action ends.
  /// </summary>
  async void Run(Func<Task> f){if(busy)return;busy=true;try{await f();}catch(Exception x){UI.Error(this,x);}finally{busy=false;}}
- async Task LoadUsers(){var users=await main.Api.Call("/api/users","GET");this.users=Data.Rows(users);var t=new DataTable();t.Columns.Add("ID",typeof(int));t.Columns.Add("Логин");t.Columns.Add("Сотрудник");t.Columns.Add("Роль");t.Columns.Add("Доступ");t.Columns.Add("Сессии",typeof(int));foreach(var user in this.users)t.Rows.Add(Data.I(user,"id"),Data.S(user,"login"),Data.S(user,"full_name"),Data.S(user,"role"),Data.B(user,"active")?"Активен":"Заблокирован",Data.I(user,"sessions"));MainForm.Bind(usersGrid,t);}
+ async Task LoadUsers(){users=Data.Rows(await main.Api.Call("/api/users","GET"));var t=new DataTable();t.Columns.Add("ID",typeof(int));t.Columns.Add("Логин");t.Columns.Add("Сотрудник");t.Columns.Add("Роль");t.Columns.Add("Доступ");t.Columns.Add("Сессии",typeof(int));foreach(var user in users)t.Rows.Add(Data.I(user,"id"),Data.S(user,"login"),Data.S(user,"full_name"),Data.S(user,"role"),Data.B(user,"active")?"Активен":"Заблокирован",Data.I(user,"sessions"));MainForm.Bind(usersGrid,t);}
  async Task Employee(Dictionary<string,object> person){
   var fields=new List<Field>();
   if(person==null){fields.Add(new Field("login","Логин (латиница)"));fields.Add(new Field("password","Пароль — от 12 символов","password"));}
@@ -83,8 +83,7 @@ class AdminForm : Form {
     // A new person has no effective permissions, so the boxes start with only reports.read ticked.
     effectiveRows = new List<string>{"reports.read"};
    }
-   var role=effectiveRows;
-   for(int i=0;i<names.Length;i++){fields.Add(new Field(names[i],titles[i],"bool",false,null));values[names[i]]=role.Contains(names[i]);}
+   for(int i=0;i<names.Length;i++){fields.Add(new Field(names[i],titles[i],"bool",false,null));values[names[i]]=effectiveRows.Contains(names[i]);}
    if(person!=null)fields.Add(new Field("active","Доступ разрешён","bool",false,null));
   // Individual permissions are sent only when "custom" is ticked and the role is not admin;
   // otherwise null is sent. For an existing person the stored version is sent with the change.
@@ -106,8 +105,7 @@ class AdminForm : Form {
  async Task LoadAudit(bool more){
   // A new search starts from offset 0; "more" continues from the count loaded so far, e.g. two
   // pages of 100 give offset 200.
-  int offset=more?auditOffset:0;var data=await main.Api.Call("/api/audit?offset="+offset+"&actor="+Uri.EscapeDataString(actor.Text)+"&action="+Uri.EscapeDataString(action.Text),"GET");
-  var rows=Data.Rows(data);
+  int offset=more?auditOffset:0;var rows=Data.Rows(await main.Api.Call("/api/audit?offset="+offset+"&actor="+Uri.EscapeDataString(actor.Text)+"&action="+Uri.EscapeDataString(action.Text),"GET"));
   DataTable t;
   // For "more" the existing table is copied and the new rows appended, keeping the earlier pages
   // visible.
@@ -134,14 +132,14 @@ class AdminForm : Form {
   // 5242880 bytes is 5 × 1024 × 1024, the 5 MB limit given in the message; larger files are
   // refused before upload.
   using(dialog){if(dialog.ShowDialog(this)!=DialogResult.OK)return;var info=new System.IO.FileInfo(dialog.FileName);if(info.Length>5242880)throw new Exception("Файл должен быть не больше 5 МБ");
-  var src=source.Text.Trim();var data=await main.Api.Call("/api/import/excel/preview?source="+Uri.EscapeDataString(src),"POST",null,System.IO.File.ReadAllBytes(dialog.FileName));
-  var preview2=(Dictionary<string,object>)data;var text=new StringBuilder();var errors=Data.Rows(preview2["errors"]);
+  var src=source.Text.Trim();var result=(Dictionary<string,object>)await main.Api.Call("/api/import/excel/preview?source="+Uri.EscapeDataString(src),"POST",null,System.IO.File.ReadAllBytes(dialog.FileName));
+  var text=new StringBuilder();var errors=Data.Rows(result["errors"]);
   foreach(var error in errors)text.AppendLine("ОШИБКА · "+Data.S(error,"entity")+" · строка "+Data.I(error,"row")+": "+Data.S(error,"message"));
   // For each field the old value is printed under the new one only when they differ.
-  foreach(var item in Data.Rows(preview2["rows"])){text.AppendLine("\r\n"+(Data.S(item,"action")=="create"?"СОЗДАТЬ":Data.S(item,"action")=="update"?"ОБНОВИТЬ":"БЕЗ ИЗМЕНЕНИЙ")+" · "+Data.S(item,"external_id"));var before=Data.V(item,"before") as Dictionary<string,object>;foreach(var p in (Dictionary<string,object>)item["data"]){text.AppendLine(p.Key+": "+Convert.ToString(p.Value));if(before!=null&&!object.Equals(Data.V(before,p.Key),p.Value))text.AppendLine("   Было: "+Convert.ToString(Data.V(before,p.Key)));}}
+  foreach(var item in Data.Rows(result["rows"])){text.AppendLine("\r\n"+(Data.S(item,"action")=="create"?"СОЗДАТЬ":Data.S(item,"action")=="update"?"ОБНОВИТЬ":"БЕЗ ИЗМЕНЕНИЙ")+" · "+Data.S(item,"external_id"));var before=Data.V(item,"before") as Dictionary<string,object>;foreach(var p in (Dictionary<string,object>)item["data"]){text.AppendLine(p.Key+": "+Convert.ToString(p.Value));if(before!=null&&!object.Equals(Data.V(before,p.Key),p.Value))text.AppendLine("   Было: "+Convert.ToString(Data.V(before,p.Key)));}}
   // Commit is allowed only for a preview with no errors that returned a batch id; the source used
   // for the check is kept with it.
-  preview.Text=text.ToString();if(errors.Count==0&&Data.V(preview2,"batch_id")!=null){batch=Data.S(preview2,"batch_id");batchSource=src;commit.Enabled=true;}}
+  preview.Text=text.ToString();if(errors.Count==0&&Data.V(result,"batch_id")!=null){batch=Data.S(result,"batch_id");batchSource=src;commit.Enabled=true;}}
  }
  async Task CommitExcel(){
   // The button is disabled while the request runs so the same batch cannot be sent twice.
@@ -149,7 +147,7 @@ class AdminForm : Form {
   try{var result=(Dictionary<string,object>)await main.Api.Call("/api/import/excel/commit/"+batch+"?source="+Uri.EscapeDataString(batchSource),"POST");preview.Text="Загрузка завершена. Создано: "+Data.I(result,"created")+", обновлено: "+Data.I(result,"updated")+", без изменений: "+Data.I(result,"unchanged");batch=null;}
   finally{commit.Enabled=batch!=null;}
  }
- async Task LoadKeys(){var data=await main.Api.Call("/api/integration/keys","GET");keys=Data.Rows(data);var t=new DataTable();t.Columns.Add("ID",typeof(int));t.Columns.Add("Название");t.Columns.Add("Источник");t.Columns.Add("Доступ");t.Columns.Add("Состояние");foreach(var key in keys)t.Rows.Add(Data.I(key,"id"),Data.S(key,"name"),Data.S(key,"source"),Data.B(key,"can_write")?"Чтение и запись":"Чтение",Data.B(key,"active")?"Активен":"Отозван");MainForm.Bind(keysGrid,t);}
+ async Task LoadKeys(){keys=Data.Rows(await main.Api.Call("/api/integration/keys","GET"));var t=new DataTable();t.Columns.Add("ID",typeof(int));t.Columns.Add("Название");t.Columns.Add("Источник");t.Columns.Add("Доступ");t.Columns.Add("Состояние");foreach(var key in keys)t.Rows.Add(Data.I(key,"id"),Data.S(key,"name"),Data.S(key,"source"),Data.B(key,"can_write")?"Чтение и запись":"Чтение",Data.B(key,"active")?"Активен":"Отозван");MainForm.Bind(keysGrid,t);}
  async Task CreateKey(){
   // Stays null if the dialog is cancelled or the request fails, so no token window opens.
   string token=null;
