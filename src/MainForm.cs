@@ -115,11 +115,11 @@ actsLoaded=false;await LoadItems();if(tabs.SelectedIndex==1)await LoadActs();Rig
 /// load.
 /// </summary>
 void QueueFilter(){if(binding)return;filterTimer.Stop();filterTimer.Start();}
-async Task LoadItems(){var watch=Stopwatch.StartNew();int mine=Data.I(Ship,"id");string wantedGroup=Convert.ToString(group.SelectedItem);
+async Task LoadItems(){var watch=Stopwatch.StartNew();int shipId=Data.I(Ship,"id");string wantedGroup=Convert.ToString(group.SelectedItem);
 // Id 0 means no ship is selected: the page is emptied locally without a server call.
-if(mine==0){items.Clear();total=0;RenderItems();previous.Enabled=next.Enabled=false;pageLabel.Text="Ничего не найдено";return;}
+if(shipId==0){items.Clear();total=0;RenderItems();previous.Enabled=next.Enabled=false;pageLabel.Text="Ничего не найдено";return;}
 status.Text="Загрузка…";shipBox.Enabled=false;
-try{var payload=(Dictionary<string,object>)await Api.Call("/api/equipment-page?ship_id="+mine+"&offset="+offset+"&limit=100&sort="+sortKey+"&descending="+descending.ToString().ToLowerInvariant()+"&search="+Uri.EscapeDataString(search.Text)+"&category="+Uri.EscapeDataString(wantedGroup=="Все группы"?"":wantedGroup));
+try{var payload=(Dictionary<string,object>)await Api.Call("/api/equipment-page?ship_id="+shipId+"&offset="+offset+"&limit=100&sort="+sortKey+"&descending="+descending.ToString().ToLowerInvariant()+"&search="+Uri.EscapeDataString(search.Text)+"&category="+Uri.EscapeDataString(wantedGroup=="Все группы"?"":wantedGroup));
 // The offset is taken back from the server, which may clamp it. Paging buttons and the label then
 // follow the server's value, not the requested one.
 items=Data.Rows(payload["items"]);total=Data.I(payload,"total");offset=Data.I(payload,"offset");binding=true;
@@ -142,9 +142,9 @@ void PaintStatus(object sender,DataGridViewCellPaintingEventArgs e){if(e.RowInde
 // The row is looked up by its hidden ID, not by index, so the colour stays right if the grid order
 // differs from the items list. If the lookup finds nothing, state is read from a null row and the
 // neutral grey is used.
-Dictionary<string,object> row=SelectedRowItem(e.RowIndex);string state=Data.S(row,"state");Color fill=state=="overdue"?Color.FromArgb(220,38,38):state=="soon"?Color.FromArgb(255,184,0):state=="ok"?Color.FromArgb(20,132,69):state=="shortage"?Color.FromArgb(126,63,164):Color.FromArgb(229,235,241);
+Dictionary<string,object> row=RowItem(e.RowIndex);string state=Data.S(row,"state");Color fill=state=="overdue"?Color.FromArgb(220,38,38):state=="soon"?Color.FromArgb(255,184,0):state=="ok"?Color.FromArgb(20,132,69):state=="shortage"?Color.FromArgb(126,63,164):Color.FromArgb(229,235,241);
 e.PaintBackground(e.ClipBounds,true);Rectangle pill=new Rectangle(e.CellBounds.X+8,e.CellBounds.Y+8,e.CellBounds.Width-16,e.CellBounds.Height-16);using(SolidBrush brush=new SolidBrush(fill))e.Graphics.FillRectangle(brush,pill);TextRenderer.DrawText(e.Graphics,Convert.ToString(e.FormattedValue),statusFont,pill,state=="soon"||state=="unknown"?UI.Navy:Color.White,TextFormatFlags.EndEllipsis|TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter);e.Handled=true;}
-Dictionary<string,object> SelectedRowItem(int row){int id=Convert.ToInt32(grid.Rows[row].Cells["ID"].Value);return items.Find(i=>Data.I(i,"id")==id);}
+Dictionary<string,object> RowItem(int row){int id=Convert.ToInt32(grid.Rows[row].Cells["ID"].Value);return items.Find(i=>Data.I(i,"id")==id);}
 /// <summary>
 /// Polling is skipped without a token, while minimized or after disposal. The polling flag keeps
 /// the timer and Activated from overlapping.
