@@ -69,7 +69,7 @@ class AdminForm : Form {
  async Task Employee(Dictionary<string,object> person){
   var fields=new List<Field>();
   if(person==null){fields.Add(new Field("login","Логин (латиница)"));fields.Add(new Field("password","Пароль — от 12 символов","password"));}
-  fields.Add(new Field("full_name","ФИО","text",false,null));fields.Add(new Field("role","Роль","choice",true,"viewer","inspector","admin"));fields.Add(new Field("custom","Индивидуальные права (иначе права роли)","bool",false,null));
+  fields.Add(new Field("full_name","ФИО"));fields.Add(new Field("role","Роль","choice",true,"viewer","inspector","admin"));fields.Add(new Field("custom","Индивидуальные права (иначе права роли)","bool"));
   var names=new[]{"ships.write","equipment.write","inspections.write","inspections.complete","reports.read"};
   string[] titles={"Изменять суда","Изменять имущество","Проводить осмотры","Завершать осмотры","Просматривать и печатать акты"};
   // The "custom" box starts ticked only when the person has their own permission list; a null list
@@ -83,8 +83,8 @@ class AdminForm : Form {
     // A new person has no effective permissions, so the boxes start with only reports.read ticked.
     effectiveRows = new List<string>{"reports.read"};
    }
-   for(int i=0;i<names.Length;i++){fields.Add(new Field(names[i],titles[i],"bool",false,null));values[names[i]]=effectiveRows.Contains(names[i]);}
-   if(person!=null)fields.Add(new Field("active","Доступ разрешён","bool",false,null));
+   for(int i=0;i<names.Length;i++){fields.Add(new Field(names[i],titles[i],"bool"));values[names[i]]=effectiveRows.Contains(names[i]);}
+   if(person!=null)fields.Add(new Field("active","Доступ разрешён","bool"));
   // Individual permissions are sent only when "custom" is ticked and the role is not admin;
   // otherwise null is sent. For an existing person the stored version is sent with the change.
   using(var form=new EditForm(person==null?"Новый сотрудник":"Права сотрудника",fields,values,async body=>{var custom=(bool)body["custom"];body.Remove("custom");var each=names.Where(n=>(bool)body[n]).ToArray();foreach(var n in names)body.Remove(n);body["permissions"]=custom&&Convert.ToString(body["role"])!="admin"?each:null;if(person!=null)body["version"]=person["version"];await main.Api.Call(person==null?"/api/users":"/api/users/"+person["id"],person==null?"POST":"PUT",body);} ))form.ShowDialog(this);
@@ -151,10 +151,10 @@ class AdminForm : Form {
  async Task CreateKey(){
   // Stays null if the dialog is cancelled or the request fails, so no token window opens.
   string token=null;
-  var fields=new[]{new Field("name","Название"),new Field("source","Источник, например onec"),new Field("can_write","Разрешить запись","bool",false,null),new Field("days","Срок действия, дней (1–365)","number",false,null)};
+  var fields=new[]{new Field("name","Название"),new Field("source","Источник, например onec"),new Field("can_write","Разрешить запись","bool"),new Field("days","Срок действия, дней (1–365)","number")};
   using(var form=new EditForm("Новый ключ интеграции",fields,Data.Map("days",365),async body=>{var result=(Dictionary<string,object>)await main.Api.Call("/api/integration/keys","POST",body);token=Data.S(result,"token");} )){form.ShowDialog(this);}
   // The token is shown once, in a separate window, after the create dialog closes.
-  if(token!=null)using(var form=new EditForm("Сохраните ключ — показывается один раз",new[]{new Field("token","Ключ","memo",false,null)},Data.Map("token",token),null,true))form.ShowDialog(this);
+  if(token!=null)using(var form=new EditForm("Сохраните ключ — показывается один раз",new[]{new Field("token","Ключ","memo")},Data.Map("token",token),null,true))form.ShowDialog(this);
   await LoadKeys();
  }
  async Task RevokeKey(){var key=MainForm.Selected(keysGrid,keys);if(key==null||!UI.Confirm(this,"Отозвать выбранный ключ?"))return;await main.Api.Call("/api/integration/keys/"+key["id"]+"/revoke","POST");await LoadKeys();}
